@@ -1,5 +1,5 @@
 using System;
-using dradaria.agent.framework.serverproxy;
+using com.branovik.agent.framework.serverproxy;
 
 namespace WSUSManager
 {

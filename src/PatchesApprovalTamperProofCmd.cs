@@ -1,7 +1,7 @@
 using System;
-using dradaria.agent.framework.serverproxy;
-using dradaria.agent.framework;
-using dradaria.agent.framework.rpc;
+using com.branovik.agent.framework.serverproxy;
+using com.branovik.agent.framework;
+using com.branovik.agent.framework.rpc;
 
 namespace WSUSManager
 {

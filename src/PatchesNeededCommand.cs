@@ -2,9 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using com.nable.agent.framework;
-using com.nable.agent.framework.serverproxy;
-using com.nable.agent.framework.AssetDiscovery;
+using com.branovik.agent.framework;
+using com.branovik.agent.framework.serverproxy;
+using com.branovik.agent.framework.AssetDiscovery;
 
 using Microsoft.UpdateServices.Administration;
 using System.Collections.Specialized;

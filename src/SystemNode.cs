@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using dradaria.agent.framework.serverproxy;
+using com.branovik.agent.framework.serverproxy;
 
 namespace WSUSManager
 {

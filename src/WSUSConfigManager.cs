@@ -1,9 +1,8 @@
 using System;
 using log4net;
-using dradaria.agent.framework;
-using dradaria.agent.framework.serverproxy;
-using dradaria.agent.framework.rpc;
-using dradaria.agent.framework.runmgr;
+using com.branovik.agent.framework;
+using com.branovik.agent.framework.serverproxy;
+using com.branovik.agent.framework.rpc;
 
 
 

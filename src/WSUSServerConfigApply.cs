@@ -1,6 +1,6 @@
 using System;
 
-using com.nable.agent.framework;
+using com.branovik.agent.framework;
 
 using Microsoft.UpdateServices.Administration;
 
@@ -72,9 +72,8 @@ namespace WSUSManager
         #region private methods
         private string SetServerConfig()
         {
-            // Later steps overwrite this message. Only the last failure set is returned, and the
-            // product, language and classification results replace earlier values outright, so a
-            // storage or targeting failure can be hidden by a later "Success".
+            // Later steps overwrite this message only with a failure, so the last failure set is
+            // returned and a later "Success" does not hide an earlier failure.
             string retmesq = "Success";
             this.SetConfigInprogress = true;
 
@@ -159,14 +158,17 @@ namespace WSUSManager
 
 
                 //Update Product Category
-                retmesq = this.SetProductCategory(server, Subscription);
+                string stepmesq = this.SetProductCategory(server, Subscription);
+                if (stepmesq != "Success") retmesq = stepmesq;
 
                 //Update Languages
-                retmesq = this.SetLanguages(server, configuration);
+                stepmesq = this.SetLanguages(server, configuration);
+                if (stepmesq != "Success") retmesq = stepmesq;
 
 
                 //Update Classifications
-                retmesq = this.SetUpdateClassification(server, Subscription);
+                stepmesq = this.SetUpdateClassification(server, Subscription);
+                if (stepmesq != "Success") retmesq = stepmesq;
 
                 //Update Sync config
                 try

@@ -16,6 +16,7 @@ namespace WSUSManager
     {
         private WSUSServerConfigData()
         {
+            Load();
         }
 
         /// <summary>

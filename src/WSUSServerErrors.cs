@@ -4,10 +4,10 @@ using System.Security.Cryptography;
 
 using Microsoft.UpdateServices.Administration; 
 
-using com.nable.agent.framework;
-using com.nable.agent.framework.serverproxy;
-using com.nable.agent.framework.AssetDiscovery;
-using com.nable.agent.framework.Configuration;
+using com.branovik.agent.framework;
+using com.branovik.agent.framework.serverproxy;
+using com.branovik.agent.framework.AssetDiscovery;
+using com.branovik.agent.framework.Configuration;
 
 namespace WSUSManager
 {

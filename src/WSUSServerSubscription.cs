@@ -6,9 +6,9 @@ using System.Xml.XPath;
 
 using Microsoft.UpdateServices.Administration;
 
-using com.nable.agent.framework;
-using com.nable.agent.framework.serverproxy;
-using com.nable.agent.framework.AssetDiscovery;
+using com.branovik.agent.framework;
+using com.branovik.agent.framework.serverproxy;
+using com.branovik.agent.framework.AssetDiscovery;
 
 namespace WSUSManager
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using dradaria.agent.framework.rpc;
-using dradaria.agent.framework;
-using dradaria.agent.framework.serverproxy;
+using com.branovik.agent.framework.rpc;
+using com.branovik.agent.framework;
+using com.branovik.agent.framework.serverproxy;
 using log4net;
 using System.Timers;
 
