@@ -501,10 +501,12 @@ namespace WSUSManager
             CountByApprovals["NotApproved"] = new ApprovalStat("NotApproved");
             
             XmlReader reader = XmlReader.Create(DownloadedFilePath);
+            bool NextNodeRead = false;
 
-            while (reader.Read())
+            while (NextNodeRead || reader.Read())
             {
                 PatchID = null;
+                NextNodeRead = false;
 
                 switch (reader.NodeType)
                 {
@@ -532,6 +534,7 @@ namespace WSUSManager
                                 }
                                 XmlDocument doc = new XmlDocument();
                                 XmlNode node = doc.ReadNode(reader);
+                                NextNodeRead = true; // ReadNode leaves the reader on the node after </Patch>
                                 foreach (XmlNode childNode in node.ChildNodes)
                                 {
                                     switch (childNode.NodeType)

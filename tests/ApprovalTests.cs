@@ -51,9 +51,9 @@ namespace WSUSManager.Tests
 
         private static string WriteApprovalFile()
         {
-            string xml = "<Approvals>\n  <Patch id=\"" + Id(1) + "\" declined=\"true\" />\n  <Patch id=\"" + Id(2) + "\">\n"
-                         + "    <Group name=\"Acme\" name2=\"Accounting\" approval=\"Install\" deadline=\"2027-01-15 18:00:00\" />\n"
-                         + "  </Patch>\n</Approvals>\n";
+            string xml = "<Approvals><Patch id=\"" + Id(1) + "\" declined=\"true\"/><Patch id=\"" + Id(2) + "\">"
+                         + "<Group name=\"Acme\" name2=\"Accounting\" approval=\"Install\" deadline=\"2027-01-15 18:00:00\"/>"
+                         + "</Patch><Patch id=\"" + Id(3) + "\"><Group name=\"Acme\" approval=\"Install\"/></Patch></Approvals>";
             using (FileStream file = File.Create(ApprovalFile))
             using (GZipStream zip = new GZipStream(file, CompressionMode.Compress))
             {
@@ -116,6 +116,7 @@ namespace WSUSManager.Tests
             Assert.True(command.SuccessLastRun, command.LastError);
             Assert.True(GetUpdate(1).Declined);
             Assert.Equal(new DateTime(2027, 1, 15, 18, 0, 0), ApprovalOf(2, "Acme%Accounting").Deadline);
+            Assert.Equal(UpdateApprovalAction.Install, ApprovalOf(3, "Acme").Action);
             string downloaded = Utility.GetCacheFolder() + "\\" + ApprovalFile;
             Assert.False(File.Exists(downloaded));
             Assert.False(File.Exists(downloaded.Replace(".gz", "")));
