@@ -427,8 +427,14 @@ namespace WSUSManager
 
             if (DownloadTConfig(FileURL, SHA1Value, DownloadTo, out DecompressedFilePath))
             {
-                ParseXMLandGenerateTConfig(DecompressedFilePath, out errorMessage);
-                DeleteTConfigFile(DownloadTo, DecompressedFilePath);
+                try
+                {
+                    ParseXMLandGenerateTConfig(DecompressedFilePath, out errorMessage);
+                }
+                finally
+                {
+                    DeleteTConfigFile(DownloadTo, DecompressedFilePath);
+                }
                 return true;
             }
             else
@@ -500,7 +506,7 @@ namespace WSUSManager
             CountByApprovals["Uninstall"] = new ApprovalStat("Uninstall");
             CountByApprovals["NotApproved"] = new ApprovalStat("NotApproved");
             
-            XmlReader reader = XmlReader.Create(DownloadedFilePath);
+            using XmlReader reader = XmlReader.Create(DownloadedFilePath);
             bool NextNodeRead = false;
 
             while (NextNodeRead || reader.Read())

@@ -173,8 +173,7 @@ namespace WSUSManager
         private void WalkDirectoryTree(T_Config root, TreeNode parent)
         {
             // Holds the node created for the current entry. An entry whose key1 matches no known
-            // type leaves it at the previous iteration's node, or null on the first one, so its
-            // children are attached there.
+            // type leaves it at parent, so its children are attached there.
             TreeNode current = null;
             DMSNode customerNode;
             DMSNode folderNode;
@@ -195,6 +194,7 @@ namespace WSUSManager
 
             for (int i = 0; i < complexCfg.Length; i++)
             {
+                current = parent;
                 // Keys are matched case-insensitively against upper-case constants. The ToUpper
                 // call throws if key1 is null.
                 if (complexCfg[i].key1.ToUpper().CompareTo("COMPUTERGROUP_CUSTOMER") == 0)

@@ -428,7 +428,7 @@ namespace WSUSManager
                             this.Logger.Debug("SetLanguages Apply : Completed with update");
 
                     }
-                    else if ((isChanged == false) && (OFFCount < 1))    //Special Condition any languages are OFF config at all - Default language bug
+                    else if ((isChanged == false) && (OFFCount < 1) && (Wsuslanguages.Count == 0))    //Special Condition no language is enabled at all - Default language bug
                     {
                         configuration.AllUpdateLanguagesEnabled = false;
                         Wsuslanguages.Add("en");

@@ -12,6 +12,7 @@ namespace WSUSManager
     internal static class Wsus
     {
         static IUpdateServer _Server;       
+        static readonly object m_lock = new object();
   
 
         /// <summary>
@@ -104,9 +105,6 @@ namespace WSUSManager
 				subscription =  server.GetSubscription();
 				ISynchronizationInfo syncInfo = subscription.GetLastSynchronizationInfo();
 
-				// The lock object is new on every call, so the lock does not serialize concurrent
-				// callers.
-				object m_lock = new object();
 				lock (m_lock)
 				{
 					// Throws if no synchronization has happened yet. The exception is caught below

@@ -74,6 +74,9 @@ namespace WSUSManager.Tests
             Assert.Equal(DateTime.Today.AddHours(3).ToUniversalTime().TimeOfDay, subscription.SynchronizeAutomaticallyTimeOfDay);
             Assert.Equal(2, subscription.NumberOfSynchronizationsPerDay);
             Assert.True(command.ScheduledExecutionTime > DateTime.Now.AddHours(23));
+
+            Assert.True(Apply("updatelanguages", "de,on").SuccessLastRun);
+            Assert.Equal(new[] { "en", "de" }, Server.Configuration.EnabledUpdateLanguages.Cast<string>());
         }
 
         [Fact]
@@ -122,6 +125,9 @@ namespace WSUSManager.Tests
             Assert.Equal("wsus.example.local", settings.IP);
             Assert.Equal(8530, settings.Port);
             Assert.Null(settings.DownloadFromMicrosoftUpdate);
+
+            settings.SetWSUSServerConfig(Settings("url", "https://secure.example.local:8531/"));
+            Assert.Equal("secure.example.local", settings.IP);
         }
     }
 }
