@@ -69,8 +69,8 @@ namespace WSUSManager
         {
             // The whole tree is built from the console config by SystemNode, and "System" is the
             // root's name.
-            SystemNode _root = new SystemNode("System", config);
-            return new DmsTree(_root);
+            SystemNode root = new SystemNode("System", config);
+            return new DmsTree(root);
         }
     }
 }

@@ -97,9 +97,9 @@ namespace WSUSManager
 
             int TotalApprovals = 0;
 
-            foreach (T_Config cpu in this.m_Config.complexValues)
+            foreach (T_Config patchConfig in this.m_Config.complexValues)
             {
-                UpdateRevisionId updateId = new UpdateRevisionId(new Guid(cpu.key1), 0);
+                UpdateRevisionId updateId = new UpdateRevisionId(new Guid(patchConfig.key1), 0);
                 IUpdate update = null;
                 try
                 {
@@ -107,11 +107,11 @@ namespace WSUSManager
                 }
                 catch (WsusInvalidDataException)
                 {
-                    WsusCommandsManager.Logger.Debug("Unable to get update : " + cpu.key1);
+                    WsusCommandsManager.Logger.Debug("Unable to get update : " + patchConfig.key1);
                 }
                 catch (WsusObjectNotFoundException)
                 {
-                    WsusCommandsManager.Logger.Debug("Unable to find an update with the given id : " + cpu.key1);
+                    WsusCommandsManager.Logger.Debug("Unable to find an update with the given id : " + patchConfig.key1);
                 }
 
                 if (update != null)
@@ -122,9 +122,9 @@ namespace WSUSManager
                         WsusCommandsManager.Logger.DebugFormat("Update:{0} Id:{1} Processing", update.Title, updateId.UpdateId);
                     }
 
-                    if (cpu.values != null && cpu.values.Length > 0)
+                    if (patchConfig.values != null && patchConfig.values.Length > 0)
                     {
-                        if (cpu.values[0].Equals("Declined", StringComparison.OrdinalIgnoreCase))
+                        if (patchConfig.values[0].Equals("Declined", StringComparison.OrdinalIgnoreCase))
                         {
                             try
                             {
@@ -144,33 +144,33 @@ namespace WSUSManager
                         }
                         else
                         {
-                            WsusCommandsManager.Logger.ErrorFormat("Not recognized action {0} for patch {1}", cpu.values[0], update.Title);
+                            WsusCommandsManager.Logger.ErrorFormat("Not recognized action {0} for patch {1}", patchConfig.values[0], update.Title);
                         }
                     }
                     else
                     {
-                        foreach (T_Config cgs in cpu.complexValues)
+                        foreach (T_Config cgs in patchConfig.complexValues)
                         {
-                            string compusername = cgs.key1;
-                            if (string.IsNullOrEmpty(compusername))
+                            string groupName = cgs.key1;
+                            if (string.IsNullOrEmpty(groupName))
                             {
                                 WsusCommandsManager.Logger.ErrorFormat("Customer name is null or empty for patch {0}", update.Title);
                                 continue;
                             }
 
                             if (!string.IsNullOrEmpty(cgs.key2))
-                                compusername += "%" + cgs.key2;
+                                groupName += "%" + cgs.key2;
 
-                            WsusGroup group = (WsusGroup)WsusTree.Instance.GetGroup(compusername);
+                            WsusGroup group = (WsusGroup)WsusTree.Instance.GetGroup(groupName);
                             if (group == null)
                             {
-                                WsusCommandsManager.Logger.InfoFormat("Group {0} doesn't exist", compusername);
+                                WsusCommandsManager.Logger.InfoFormat("Group {0} doesn't exist", groupName);
                                 continue;
                             }
 
                             if (cgs.values == null || cgs.values.Length == 0)
                             {
-                                WsusCommandsManager.Logger.ErrorFormat("Patch {0} has no approval defined for group {1}", update.Title, compusername);
+                                WsusCommandsManager.Logger.ErrorFormat("Patch {0} has no approval defined for group {1}", update.Title, groupName);
                                 continue;
                             }
 
@@ -303,26 +303,26 @@ namespace WSUSManager
             {
                 foreach (T_Config cgs in SinglePatch.complexValues)
                 {
-                    string compusername = cgs.key1;
-                    if (string.IsNullOrEmpty(compusername))
+                    string groupName = cgs.key1;
+                    if (string.IsNullOrEmpty(groupName))
                     {
                         WsusCommandsManager.Logger.ErrorFormat("Customer name is null or empty for patch {0}", update.Title);
                         continue;
                     }
 
                     if (!string.IsNullOrEmpty(cgs.key2))
-                        compusername += "%" + cgs.key2;
+                        groupName += "%" + cgs.key2;
 
-                    WsusGroup group = (WsusGroup)WsusTree.Instance.GetGroup(compusername);
+                    WsusGroup group = (WsusGroup)WsusTree.Instance.GetGroup(groupName);
                     if (group == null)
                     {
-                        WsusCommandsManager.Logger.InfoFormat("Group {0} doesn't exist", compusername);
+                        WsusCommandsManager.Logger.InfoFormat("Group {0} doesn't exist", groupName);
                         continue;
                     }
 
                     if (cgs.values == null || cgs.values.Length == 0)
                     {
-                        WsusCommandsManager.Logger.ErrorFormat("Patch {0} has no approval defined for group {1}", update.Title, compusername);
+                        WsusCommandsManager.Logger.ErrorFormat("Patch {0} has no approval defined for group {1}", update.Title, groupName);
                         continue;
                     }
 

@@ -207,8 +207,8 @@ namespace WSUSManager
                     {
                         // The cast requires parent to be a DMSNode. A customer under a DeviceNode
                         // makes this cast throw.
-                        DMSNode all = (DMSNode)parent;
-                        all.children.Add(customerNode);
+                        DMSNode parentNode = (DMSNode)parent;
+                        parentNode.children.Add(customerNode);
                         
                         if (WsusCommandsManager.Logger.IsDebugEnabled)
                         {
@@ -228,8 +228,8 @@ namespace WSUSManager
                     folderNode = new DMSNode(uniqueName, GroupType.FOLDER, (GroupNode)parent);
                     if (parent != null)
                     {
-                        DMSNode all = (DMSNode)parent;
-                        all.children.Add(folderNode);
+                        DMSNode parentNode = (DMSNode)parent;
+                        parentNode.children.Add(folderNode);
                         
                         if (WsusCommandsManager.Logger.IsDebugEnabled)
                         {
@@ -243,8 +243,8 @@ namespace WSUSManager
                     monitoringGroup = new DMSNode(complexCfg[i].values[0], GroupType.SO, (GroupNode)parent);
                     if (parent != null)
                     {
-                        DMSNode all = (DMSNode)parent;
-                        all.children.Add(monitoringGroup);
+                        DMSNode parentNode = (DMSNode)parent;
+                        parentNode.children.Add(monitoringGroup);
                         
                         if (WsusCommandsManager.Logger.IsDebugEnabled)
                         {
@@ -258,10 +258,10 @@ namespace WSUSManager
                     DeviceNode device = new DeviceNode(complexCfg[i].values[0], GroupType.COMPUTER, (GroupNode)parent);
                     if (parent != null)
                     {
-                        DMSNode all = (DMSNode)parent;
+                        DMSNode parentNode = (DMSNode)parent;
                         // Computers go into the parent's devices list rather than children, which
                         // keeps them apart from the group hierarchy.
-                        all.devices.Add(device);
+                        parentNode.devices.Add(device);
                         
                         if (WsusCommandsManager.Logger.IsDebugEnabled)
                         {

@@ -481,10 +481,10 @@ namespace WSUSManager
 
                 if (UserDesiredUpdateClassification.Count > 0)
                 {
-                    System.Collections.Generic.List<string> WSUSProdCategoryStringCollection = new System.Collections.Generic.List<string>();
+                    System.Collections.Generic.List<string> WSUSClassificationStringCollection = new System.Collections.Generic.List<string>();
                     foreach (IUpdateClassification item in upcatg)
                     {
-                        WSUSProdCategoryStringCollection.Add(item.Id.ToString());
+                        WSUSClassificationStringCollection.Add(item.Id.ToString());
                     }
 
                     string UpdateClassificationGUID = null;
@@ -494,7 +494,7 @@ namespace WSUSManager
 
                         if (UpdateClassificationGUID.Equals("all", StringComparison.CurrentCultureIgnoreCase))
                         {
-                            if (WSUSProdCategoryStringCollection.Count != server.GetUpdateClassifications().Count)
+                            if (WSUSClassificationStringCollection.Count != server.GetUpdateClassifications().Count)
                             {
                                 subscription.SetUpdateClassifications(server.GetUpdateClassifications());
                                 if (this.Logger.IsDebugEnabled)
@@ -515,7 +515,7 @@ namespace WSUSManager
                                 break;
 
                             case Off_:
-                                if (WSUSProdCategoryStringCollection.Contains(UpdateClassificationGUID) == true)
+                                if (WSUSClassificationStringCollection.Contains(UpdateClassificationGUID) == true)
                                 {
                                     IUpdateClassification impcat = server.GetUpdateClassification(new Guid(UpdateClassificationGUID));
                                     upcatg.Remove(impcat);//remove the UpdateClassification
@@ -525,7 +525,7 @@ namespace WSUSManager
 
 
                             case On_:
-                                if (WSUSProdCategoryStringCollection.Contains(UpdateClassificationGUID) == false)
+                                if (WSUSClassificationStringCollection.Contains(UpdateClassificationGUID) == false)
                                 {
                                     IUpdateClassification impcat = server.GetUpdateClassification(new Guid(UpdateClassificationGUID));
                                     upcatg.Add(impcat);//add the new UpdateClassification

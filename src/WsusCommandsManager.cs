@@ -209,24 +209,24 @@ namespace WSUSManager
             bool addCmd = true;
             while (size-- > 0)
             {
-                WsusCommand demucron = m_Commands.Dequeue();
+                WsusCommand queuedCmd = m_Commands.Dequeue();
                 // Only 0, 1 and -1 are handled. Any other comparison result drops the queued
                 // command without blocking the new one.
-                int cmpVal = cmd.CompareTo(demucron);
+                int cmpVal = cmd.CompareTo(queuedCmd);
 
                 if (cmpVal == 0)
                 {
-                    m_Commands.Enqueue(demucron);
+                    m_Commands.Enqueue(queuedCmd);
                 }
                 else if (cmpVal == 1)
                 {
-                    //cmd is newer than demucron
-                    //demucron is dropped, cmd is added
+                    //cmd is newer than queuedCmd
+                    //queuedCmd is dropped, cmd is added
                 }
                 else if (cmpVal == -1)
                 {
-                    //cmd is older - demucron is still valid
-                    m_Commands.Enqueue(demucron);
+                    //cmd is older - queuedCmd is still valid
+                    m_Commands.Enqueue(queuedCmd);
                     // The loop keeps going after an older-than match, so later entries that cmd is
                     // newer than are still dropped even though cmd itself is not added.
                     addCmd = false;
