@@ -115,7 +115,7 @@ namespace WSUSManager
 					WsusCommandsManager.Logger.InfoFormat("Patches Needed: computer ={0} Needed patches Collection is empty ", device.Name);
 					continue;
 				}
-				foreach (IUpdateInstallationInfo pl in (UpdateInstallationInfoCollection)neededUpdatesCollection)
+				foreach (IUpdateInstallationInfo pl in neededUpdatesCollection)
 				{					
 					// Downloaded, InstalledPendingReboot, NotInstalled and Failed count as needed;
 					// Installed, NotApplicable and Unknown are left out.

@@ -181,8 +181,6 @@ namespace WSUSManager
                         // at UTC+2 becomes 00:00.
                         Subscription.SynchronizeAutomaticallyTimeOfDay = this.GetDateTimeFromTimeString(WSUSServerConfigData.Instance.FirstSyncStartTime).ToUniversalTime().TimeOfDay;
 
-                        DateTime lcdt = (DateTime.Today + Subscription.SynchronizeAutomaticallyTimeOfDay);
-
                         Subscription.NumberOfSynchronizationsPerDay = WSUSServerConfigData.Instance.NoOfSyncsPerDay;
                     }
                 }
