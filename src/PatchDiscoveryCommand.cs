@@ -36,18 +36,18 @@ namespace WSUSManager
             public const string RESTART_BEHAVIOR = "RestartBehavior";
             public const string MAY_REQUEST_USER_INPUT = "MayRequestUserInput";
             public const string MUST_BE_INSTALLED_EXCLUSIVELY = "MustBeInstalledExclusively";
-            public const string UPDATES_SEPERSEDING_THIS_UPDATE = "UpdatesSupersedingThisUpdate";
-            public const string UPDATES_SEPERSEDED_BY_THIS_UPDATE = "UpdatesSupersededByThisUpdate";
+            public const string UPDATES_SUPERSEDING_THIS_UPDATE = "UpdatesSupersedingThisUpdate";
+            public const string UPDATES_SUPERSEDED_BY_THIS_UPDATE = "UpdatesSupersededByThisUpdate";
             public const string LANGUAGES_SUPPORTED = "LanguagesSupported";
 
             /// <summary>
-            /// These are the column names of the patch table. Build_CimTable fills its rows with
-            /// the same names as literal strings, so a rename has to be made in both places.
+            /// These are the column names of the patch table. Build_CimTable fills its rows under
+            /// the same names.
             /// </summary>
             public static readonly string[] WSUS_PATCHES_FIELDS = new string[] { FIELD_GUID, TITLE, DESCRIPTION, SEVERITY,
                 CREATION_DATE, CLASSIFICATION, INFO_URLS, KBNUMBERS, UNINSTALL_SUPPORTED, EULA, DEADLINE_SUPPORTED, PRODUCTS,
                 SUPERSEDED, REMOVABLE, RESTART_BEHAVIOR, MAY_REQUEST_USER_INPUT, MUST_BE_INSTALLED_EXCLUSIVELY,
-                UPDATES_SEPERSEDING_THIS_UPDATE, UPDATES_SEPERSEDED_BY_THIS_UPDATE, LANGUAGES_SUPPORTED };
+                UPDATES_SUPERSEDING_THIS_UPDATE, UPDATES_SUPERSEDED_BY_THIS_UPDATE, LANGUAGES_SUPPORTED };
 
             /// <summary>
             /// Rows are keyed by the update GUID alone.
@@ -74,7 +74,7 @@ namespace WSUSManager
             {
                 // Keys are lowercased culture names. When two cultures lowercase to the same name,
                 // the first one seen is kept, because Add would throw on a duplicate key.
-                if (!LangColl.ContainsKey(ci.Name.ToString().ToLower()))
+                if (!LangColl.ContainsKey(ci.Name.ToLower()))
                     LangColl.Add(ci.Name.ToLower(), ci.EnglishName);
             }
         }
@@ -202,36 +202,36 @@ namespace WSUSManager
                 bool AllFieldAdded = true;
                 try
                 {
-                    patchTable["PatchGUID"] = PatchUpdate.Id.UpdateId.ToString();
-                    patchTable["Title"] = PatchUpdate.Title;
-                    patchTable["Description"] = PatchUpdate.Description;
-                    patchTable["Severity"] = Enum.GetName((PatchUpdate.MsrcSeverity).GetType(), PatchUpdate.MsrcSeverity);
+                    patchTable[WSUSPatches.FIELD_GUID] = PatchUpdate.Id.UpdateId.ToString();
+                    patchTable[WSUSPatches.TITLE] = PatchUpdate.Title;
+                    patchTable[WSUSPatches.DESCRIPTION] = PatchUpdate.Description;
+                    patchTable[WSUSPatches.SEVERITY] = Enum.GetName((PatchUpdate.MsrcSeverity).GetType(), PatchUpdate.MsrcSeverity);
                     // Millisecond precision with a fixed " +0000" suffix. The time value itself is
                     // not converted first.
-                    patchTable["CreationDate"] = PatchUpdate.CreationDate.ToString("yyyy-MM-dd HH:mm:ss.fff") + " +0000";
-                    patchTable["Classification"] = PatchUpdate.UpdateClassificationTitle;
-                    patchTable["InfoUrls"] = MakeString(PatchUpdate.AdditionalInformationUrls);
-                    patchTable["KBNumbers"] = MakeString(PatchUpdate.KnowledgebaseArticles);
-                    patchTable["UninstallSupported"] = (PatchUpdate.UninstallationBehavior.IsSupported) ? "true" : "false";
+                    patchTable[WSUSPatches.CREATION_DATE] = PatchUpdate.CreationDate.ToString("yyyy-MM-dd HH:mm:ss.fff") + " +0000";
+                    patchTable[WSUSPatches.CLASSIFICATION] = PatchUpdate.UpdateClassificationTitle;
+                    patchTable[WSUSPatches.INFO_URLS] = MakeString(PatchUpdate.AdditionalInformationUrls);
+                    patchTable[WSUSPatches.KBNUMBERS] = MakeString(PatchUpdate.KnowledgebaseArticles);
+                    patchTable[WSUSPatches.UNINSTALL_SUPPORTED] = (PatchUpdate.UninstallationBehavior.IsSupported) ? "true" : "false";
                     // Null when the patch has no license agreement.
-                    patchTable["EULA"] = (PatchUpdate.HasLicenseAgreement)
+                    patchTable[WSUSPatches.EULA] = (PatchUpdate.HasLicenseAgreement)
                         ? PatchUpdate.GetLicenseAgreement().Text
                         : null;
-                    patchTable["InstallationDeadlineSupported"] = (PatchUpdate.InstallationBehavior.CanRequestUserInput) ? "false" : "true";
-                    patchTable["Products"] = MakeString(PatchUpdate.ProductTitles);
-                    patchTable["Superseded"] = (PatchUpdate.IsSuperseded) ? "true" : "false";
-                    patchTable["Removable"] = (PatchUpdate.UninstallationBehavior.IsSupported) ? "true" : "false";
-                    patchTable["RestartBehavior"] = (PatchUpdate.InstallationBehavior.RebootBehavior).ToString();
-                    patchTable["MayRequestUserInput"] = (PatchUpdate.InstallationBehavior.CanRequestUserInput) ? "true" : "false";
-                    patchTable["MustBeInstalledExclusively"] = (PatchUpdate.InstallationBehavior.Impact == InstallationImpact.RequiresExclusiveHandling)
+                    patchTable[WSUSPatches.DEADLINE_SUPPORTED] = (PatchUpdate.InstallationBehavior.CanRequestUserInput) ? "false" : "true";
+                    patchTable[WSUSPatches.PRODUCTS] = MakeString(PatchUpdate.ProductTitles);
+                    patchTable[WSUSPatches.SUPERSEDED] = (PatchUpdate.IsSuperseded) ? "true" : "false";
+                    patchTable[WSUSPatches.REMOVABLE] = (PatchUpdate.UninstallationBehavior.IsSupported) ? "true" : "false";
+                    patchTable[WSUSPatches.RESTART_BEHAVIOR] = (PatchUpdate.InstallationBehavior.RebootBehavior).ToString();
+                    patchTable[WSUSPatches.MAY_REQUEST_USER_INPUT] = (PatchUpdate.InstallationBehavior.CanRequestUserInput) ? "true" : "false";
+                    patchTable[WSUSPatches.MUST_BE_INSTALLED_EXCLUSIVELY] = (PatchUpdate.InstallationBehavior.Impact == InstallationImpact.RequiresExclusiveHandling)
                         ? "true" : "false";
                     // Both supersedence columns hold comma-joined update GUIDs. They are an empty
                     // string when there are no related updates.
-                    patchTable["UpdatesSupersededByThisUpdate"] = GetUpdateIdsFromCollection(
+                    patchTable[WSUSPatches.UPDATES_SUPERSEDED_BY_THIS_UPDATE] = GetUpdateIdsFromCollection(
                         PatchUpdate.GetRelatedUpdates(UpdateRelationship.UpdatesThatThisUpdateSupersedes));
-                    patchTable["UpdatesSupersedingThisUpdate"] = GetUpdateIdsFromCollection(
+                    patchTable[WSUSPatches.UPDATES_SUPERSEDING_THIS_UPDATE] = GetUpdateIdsFromCollection(
                         PatchUpdate.GetRelatedUpdates(UpdateRelationship.UpdatesThatSupersedeThisUpdate));
-                    patchTable["LanguagesSupported"] = BuildLanguagesSupported(PatchUpdate.GetSupportedUpdateLanguages());
+                    patchTable[WSUSPatches.LANGUAGES_SUPPORTED] = BuildLanguagesSupported(PatchUpdate.GetSupportedUpdateLanguages());
 
                 }
                 catch (Exception ex)
